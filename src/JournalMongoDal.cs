@@ -317,11 +317,12 @@ namespace JournalDal
         }
 
         /// <summary>
-        /// This reads journal records, not metrics, and ignores time.
+        /// Reads the partition's metrics. The metrics collections are not kept per month, so time is
+        /// not used.
         /// </summary>
-        public IQueryable<JournalRecordEntity> JournalMetricsQueryable(string partition, DateTime time)
+        public IQueryable<MetricsRecordEntity> JournalMetricsQueryable(string partition, DateTime time)
         {
-            return _journalRecordPartitionedCollection.AsQueryable($"{partition}");
+            return _metricsPartitionedCollection.AsQueryable(partition);
 
         }
 

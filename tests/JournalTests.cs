@@ -158,9 +158,8 @@ namespace JournalDal.Tests
                 [other] = new() { ["c"] = new MetricsRecordEntity { Name = "c", Time = now } },
             });
 
-            var metrics = Raw(dbName).GetCollection<MetricsRecordEntity>($"Metrics_{billing}");
-            Assert.Equal(new[] { "a", "b" }, metrics.AsQueryable().Select(x => x.Name).OrderBy(x => x).ToList());
-            Assert.Equal(new[] { "c" }, Raw(dbName).GetCollection<MetricsRecordEntity>($"Metrics_{other}").AsQueryable().Select(x => x.Name).ToList());
+            Assert.Equal(new[] { "a", "b" }, dal.JournalMetricsQueryable(billing, now).Select(x => x.Name).OrderBy(x => x).ToList());
+            Assert.Equal(new[] { "c" }, dal.JournalMetricsQueryable(other, now).Select(x => x.Name).ToList());
             Assert.Equal(-1, IndexOn(dbName, $"Metrics_{billing}", "Time")["key"]["Time"].ToInt32());
             foreach (var field in new[] { "Tags", "Process", "Name" })
             {
