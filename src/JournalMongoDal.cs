@@ -280,18 +280,24 @@ namespace JournalDal
                         _journalRecordsCancellationTokenSource.Dispose();
                         return;
                     }
-                    list.ForEach(x => HandleSearchParams(x));
-                    // Records are grouped by partition plus "_yyMM" of their Time, so one batch
-                    // spanning a month boundary is written to two collections. For example,
-                    // partition "Billing" with times in May 2024 and June 2024 goes to
-                    // "Billing_2405" and "Billing_2406".
-                    foreach (var item in list.GroupBy(x => x.Partition + x.Time.ToString("_yyMM")).Select(group => new { Partition = group.Key, Records = group.ToList() }).ToList())
+                    try
                     {
-                        SaveJournalRecords(item.Partition, item.Records);
+                        list.ForEach(x => HandleSearchParams(x));
+                        // Records are grouped by partition plus "_yyMM" of their Time, so one batch
+                        // spanning a month boundary is written to two collections. For example,
+                        // partition "Billing" with times in May 2024 and June 2024 goes to
+                        // "Billing_2405" and "Billing_2406".
+                        foreach (var item in list.GroupBy(x => x.Partition + x.Time.ToString("_yyMM")).Select(group => new { Partition = group.Key, Records = group.ToList() }).ToList())
+                        {
+                            SaveJournalRecords(item.Partition, item.Records);
+                        }
                     }
-                    // Any exception from indexing or saving ends this loop and is swallowed by the
-                    // outer catch. After that, records added by SaveJournalRecord stay in the
-                    // queue and are never written.
+                    catch (Exception ex)
+                    {
+                        // An error from indexing or saving loses the rest of this batch only; it is
+                        // traced and the loop goes on with the records queued later.
+                        System.Diagnostics.Trace.TraceError($"JournalDal: journal records batch not saved: {ex}");
+                    }
                     Thread.Sleep(1000);
                 }
             }

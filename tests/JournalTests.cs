@@ -103,6 +103,21 @@ namespace JournalDal.Tests
         }
 
         [Fact]
+        public void RecordsAfterAFailedWriteAreStillSaved()
+        {
+            var partition = NewName("P");
+            var api = NewApi(NewName("D"));
+            using var dal = api.Dal;
+            dal.SaveJournalRecord(new JournalRecordEntity { Partition = "bad$" + partition, Module = "M", Time = DateTime.UtcNow });
+            // FirstJournalDate is set after the batch is taken and before the server refuses the '$' name.
+            Poll(() => dal.FirstJournalDate == default ? new bool[0] : new[] { true });
+            var record = api.CreateJournalRecord(partition, "M", "Run");
+            api.SaveJournalRecord(record);
+
+            Assert.Single(Poll(() => dal.JournalRecordsQueryable(partition, record.Time)));
+        }
+
+        [Fact]
         public void SearchListsHoldEachSavedValue()
         {
             var partition = NewName("P");
