@@ -33,7 +33,7 @@ namespace JournalDal
         private IMongoCollection<JournalOriginAppEntity> _originsAppsCollection;
         private IMongoCollection<JournalPartitionEntity> _partitionsCollection;
         private IMongoCollection<JournalEnvironmentEntity> _environmentsCollection;
-        private JournalMerticsPartitionedCollection _metricsPartitionedCollection;
+        private JournalMetricsPartitionedCollection _metricsPartitionedCollection;
         private bool _disposed;
 
         private static ConcurrentDictionary<string, bool> _tagsValuesMap = new ConcurrentDictionary<string, bool>();
@@ -200,7 +200,7 @@ namespace JournalDal
 
         private void InitMetricsRecords()
         {
-            _metricsPartitionedCollection = new JournalMerticsPartitionedCollection("Metrics", this);
+            _metricsPartitionedCollection = new JournalMetricsPartitionedCollection("Metrics", this);
         }
 
         #endregion
@@ -472,9 +472,9 @@ namespace JournalDal
                 collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(@_ => @_.Name)));
             }
         }
-        public class JournalMerticsPartitionedCollection : MongoPartitionedCollectionEx<MetricsRecordEntity, JournalMetricsCollection, string>
+        public class JournalMetricsPartitionedCollection : MongoPartitionedCollectionEx<MetricsRecordEntity, JournalMetricsCollection, string>
         {
-            public JournalMerticsPartitionedCollection(string collectionPrefix, BaseMongoDal dal) : base(collectionPrefix, dal)
+            public JournalMetricsPartitionedCollection(string collectionPrefix, BaseMongoDal dal) : base(collectionPrefix, dal)
             {
 
             }
