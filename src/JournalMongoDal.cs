@@ -149,26 +149,26 @@ namespace JournalDal
                 indexesCreateAction: null,
                 indexesKeys: new List<Expression<Func<AuditLogInfo, object>>>
                 {
-                    @_ => @_.DataBaseName,
-                    @_ => @_.AuditUserInfo.Time,
-                    @_ => @_.RecordId,
-                    @_ => @_.EntityName,
-                    @_ => @_.AuditUserInfo.UserId,
-                    @_ => @_.AuditUserInfo.Username,
+                    _ => _.DataBaseName,
+                    _ => _.AuditUserInfo.Time,
+                    _ => _.RecordId,
+                    _ => _.EntityName,
+                    _ => _.AuditUserInfo.UserId,
+                    _ => _.AuditUserInfo.Username,
                 });
             DbAuditLogKeyValue = new EntitiesCollectionRef<AuditLogKeyValue>(nameof(DbAuditLogKeyValue), this);
             #endregion
 
             #region User Activities
 
-            UsersActivities = new EntitiesCollectionRef<UserActivitiesEntity>(nameof(UsersActivities), this, indexesKeys: new List<Expression<Func<UserActivitiesEntity, object>>> { @_ => @_.Hour });
+            UsersActivities = new EntitiesCollectionRef<UserActivitiesEntity>(nameof(UsersActivities), this, indexesKeys: new List<Expression<Func<UserActivitiesEntity, object>>> { _ => _.Hour });
 
             #endregion
 
             #region AskAI Audit
 
             // AskAI audit documents expire 90 days after CreatedOn.
-            AskAIAudit = new EntitiesCollectionRef<AskAIAuditEntity>(nameof(AskAIAudit), this, expireDocumentsByProperty: @_ => @_.CreatedOn, expireDocumentsAfter: TimeSpan.FromDays(90));
+            AskAIAudit = new EntitiesCollectionRef<AskAIAuditEntity>(nameof(AskAIAudit), this, expireDocumentsByProperty: _ => _.CreatedOn, expireDocumentsAfter: TimeSpan.FromDays(90));
 
             #endregion
 
@@ -466,10 +466,10 @@ namespace JournalDal
             public static void OnCollectionCreated(IMongoCollection<MetricsRecordEntity> collection)
             {
                 var indexKeys = Builders<MetricsRecordEntity>.IndexKeys;
-                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Descending(@_ => @_.Time)));
-                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(@_ => @_.Tags)));
-                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(@_ => @_.Process)));
-                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(@_ => @_.Name)));
+                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Descending(_ => _.Time)));
+                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(_ => _.Tags)));
+                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(_ => _.Process)));
+                collection.Indexes.CreateOne(new CreateIndexModel<MetricsRecordEntity>(indexKeys.Ascending(_ => _.Name)));
             }
         }
         public class JournalMetricsPartitionedCollection : MongoPartitionedCollectionEx<MetricsRecordEntity, JournalMetricsCollection, string>
@@ -494,12 +494,12 @@ namespace JournalDal
             public static void OnCollectionCreated(IMongoCollection<JournalRecordEntity> collection)
             {
                 var indexKeys = Builders<JournalRecordEntity>.IndexKeys;
-                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Descending(@_ => @_.Time)));
-                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(@_ => @_.Tags)));
-                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(@_ => @_.LogLevel)));
-                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(@_ => @_.OriginApp)));
-                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(@_ => @_.Environment)));
-                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(@_ => @_.Action)));
+                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Descending(_ => _.Time)));
+                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(_ => _.Tags)));
+                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(_ => _.LogLevel)));
+                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(_ => _.OriginApp)));
+                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(_ => _.Environment)));
+                collection.Indexes.CreateOne(new CreateIndexModel<JournalRecordEntity>(indexKeys.Ascending(_ => _.Action)));
                 // With ExpireAfter zero, a record is removed once the time in its TTL field has
                 // passed. Records without a TTL date are kept.
                 collection.Indexes.CreateOne(
