@@ -37,7 +37,7 @@ namespace JournalDal
         public HashSet<string> Tags { get; set; }
         public List<JournalRecordDetail> Details { get; set; }
         /// <summary>
-        /// the time to run the action in milliseconds
+        /// the time to run the action in seconds
         /// </summary>
         public decimal Timespan { get; set; }
         public string Result { get; set; }
