@@ -134,9 +134,7 @@ namespace JournalDal
             // by dots; 2024-03-05 14:37 with user 7, origin 7 and bo "x" gives
             // "2024-03-05-14.7.7.x". Minutes and seconds are dropped, so all activity in one hour
             // shares one key.
-            var value = $"{hour:yyyy-MM-dd-HH}.{user}.{originUser}.{boUser}";
-            return value;
-
+            return $"{hour:yyyy-MM-dd-HH}.{user}.{originUser}.{boUser}";
         }
     }
 }
